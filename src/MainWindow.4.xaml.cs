@@ -1,0 +1,127 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Windows.Interop;
+using System.Windows.Media.Animation;
+using Hardcodet.Wpf.TaskbarNotification;
+using MessageBox = System.Windows.MessageBox;
+using System.IO;
+using System.Net.Http;
+using System.Windows;
+using System.Text.Json;
+using System.Windows.Controls;
+using WpfApplication = System.Windows.Application;
+using WpfButton = System.Windows.Controls.Button;
+using WpfColorConverter = System.Windows.Media.ColorConverter;
+using WpfBrushes = System.Windows.Media.Brushes;
+using WpfMessageBoxButton = System.Windows.MessageBoxButton;
+using WpfMessageBoxImage = System.Windows.MessageBoxImage;
+using WpfMessageBoxOptions = System.Windows.MessageBoxOptions;
+using WpfOpenFileDialog = Microsoft.Win32.OpenFileDialog;
+
+namespace MilaTix
+{
+    public partial class MainWindow : Window
+    {
+        /// <summary>
+        /// Built once when the type is first used and not recomputed afterwards.
+        /// </summary>
+        private static readonly string API_BASE_URL = ApiClient.BuildApiUrl("api");
+
+        /// <summary>
+        /// One client is shared by every request from this window; any call running past 15 seconds
+        /// is cancelled with an exception.
+        /// </summary>
+        private static readonly HttpClient httpClient = new()
+        {
+            Timeout = TimeSpan.FromSeconds(15)
+        };
+
+        private static readonly string[] AdminStatusMessages =
+        {
+            "Система готова к работе",
+            "Доступ администратора подтверждён",
+            "Контур управления стабилен",
+            "Связь с ядром установлена",
+            "Все системы работают штатно",
+            "Командный интерфейс активен"
+        };
+
+        private sealed class GameManifestFile
+        {
+            public string Path { get; set; } = string.Empty;
+            public long Size { get; set; }
+        }
+        private sealed class VerificationCache
+        {
+            public string TorrentInfoHash { get; set; } = string.Empty;
+            public string TorrentUrl { get; set; } = string.Empty;
+            public List<VerificationCacheFile> Files { get; set; } = new();
+        }
+
+        /// <summary>
+        /// Path, size and last-write time together describe a file as it was when recorded in the
+        /// cache.
+        /// </summary>
+        private sealed class VerificationCacheFile
+        {
+            public string Path { get; set; } = string.Empty;
+            public long Size { get; set; }
+            /// <summary>
+            /// DateTime ticks in UTC, 100 ns each: one second is 10,000,000 ticks.
+            /// </summary>
+            public long LastWriteUtcTicks { get; set; }
+        }
+
+        /// <summary>
+        /// Async void, so callers cannot await this, and an exception thrown after the await is
+        /// raised on the dispatcher instead of reaching a caller.
+        /// </summary>
+        private async void RefreshSteamIdStatusAsync(string expectedSteamId)
+        {
+            string steamId = await Data.SteamAdminAuth.RefreshSteamIdAsync();
+            // Controls and Application.Current.Windows belong to the UI thread, so the update is
+            // marshalled there; awaiting the operation waits until it has run.
+            await Dispatcher.BeginInvoke(new Action(() =>
+            {
+                // Each named element is checked for null and skipped, so a missing control does
+                // not stop the rest of the update.
+                if (ProfileSteamIdText != null)
+                {
+                    ProfileSteamIdText.Text = expectedSteamId;
+                }
+
+                foreach (Window window in WpfApplication.Current.Windows)
+                {
+                    if (window is SteamIdWindow steamIdWindow)
+                    {
+                        steamIdWindow.UpdateSteamId(steamId);
+                    }
+                }
+            }));
+        }
+
+        private async void UpdateSteamIdAndAdminModeAsync(string newNick)
+        {
+            string currentSteamId = await Data.SteamAdminAuth.RefreshSteamIdAsync();
+
+            await Dispatcher.BeginInvoke(new Action(() =>
+            {
+                if (ProfileNickText != null)
+                {
+                    ProfileNickText.Text = newNick;
+                }
+
+                if (NickTextBox != null)
+                {
+                    NickTextBox.Text = newNick;
+                }
+
+                if (ProfileSteamIdText != null)
+                {
+                    ProfileSteamIdText.Text = currentSteamId;
+                }
+            }));
+        }
+    }
+}
