@@ -9,7 +9,7 @@ namespace MilaTix
 {
     public static class ApiClient
     {
-        public const string BASE_URL = "https://launcher-api.example";
+        public static readonly string BASE_URL = SecureConfig.GetApiBaseUrl();
         public static string BuildApiUrl(string relativePath)
         {
             if (string.IsNullOrWhiteSpace(relativePath))

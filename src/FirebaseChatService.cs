@@ -13,7 +13,7 @@ namespace MilaTix;
 /// </summary>
 public sealed class FirebaseChatService
 {
-    private const string DatabaseUrl = "https://launcher-chat.example";
+    private static readonly string DatabaseUrl = Environment.GetEnvironmentVariable("DALVEZO_CHAT_URL") ?? "https://launcher-chat.example";
 
     private static readonly HttpClient Client = new()
     {

@@ -17,7 +17,6 @@ using System.Windows.Documents;
 using System.Windows.Interop;
 using MonoTorrent;
 using MonoTorrent.Client;
-using ReusableTasks;
 
 namespace MilaTix
 {
@@ -258,7 +257,7 @@ namespace MilaTix
                         SetVerificationUi(true,
                             "Проверка целостности файлов...",
                             (int)Math.Min(100, percent),
-                            FormatTransferSpeed(speed));
+                            TorrentGameDownloader.FormatTransferSpeed(speed));
                     }
                 }
 
@@ -742,6 +741,107 @@ namespace MilaTix
             // catches this and returns empty, which the source check reports as unreadable
             // metadata.
             throw new InvalidOperationException("Unsupported canonical bencode type: " + (value?.GetType().FullName ?? "null"));
+        }
+
+        /// <summary>
+        /// Torrent callbacks arrive on worker threads, so the panel is always updated through the
+        /// dispatcher, in the order the calls were made.
+        /// </summary>
+        private void SetVerificationUi(bool visible, string status, int percent, string detail)
+        {
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                VerificationPanel.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
+                VerificationStatusText.Text = status;
+                VerificationProgressBar.Value = Math.Clamp(percent, 0, 100);
+                VerificationDetailText.Text = detail;
+            }));
+        }
+
+        /// <summary>
+        /// Reads the manifest's "torrentUrl", else "torrent_url", as ValidateTorrentSourceAsync
+        /// does; false when neither is a string or the JSON does not parse.
+        /// </summary>
+        private static bool TryGetTorrentUrl(string payload, out string torrentUrl)
+        {
+            torrentUrl = string.Empty;
+            try
+            {
+                using var document = JsonDocument.Parse(payload);
+                foreach (var name in new[] { "torrentUrl", "torrent_url" })
+                {
+                    if (document.RootElement.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String)
+                    {
+                        torrentUrl = value.GetString() ?? string.Empty;
+                        return true;
+                    }
+                }
+            }
+            catch (JsonException)
+            {
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// DayZ_x64.exe in the folder itself, else the first one found below it; folders that
+        /// cannot be read are skipped.
+        /// </summary>
+        private static string? TryResolveGameExecutablePath(string folder)
+        {
+            if (string.IsNullOrWhiteSpace(folder) || !Directory.Exists(folder)) return null;
+
+            var direct = Path.Combine(folder, "DayZ_x64.exe");
+            if (File.Exists(direct)) return direct;
+
+            var options = new System.IO.EnumerationOptions
+            {
+                RecurseSubdirectories = true,
+                IgnoreInaccessible = true,
+                MatchCasing = MatchCasing.CaseInsensitive
+            };
+            return Directory.EnumerateFiles(folder, "DayZ_x64.exe", options).FirstOrDefault();
+        }
+
+        /// <summary>
+        /// Reads one bencoded value at pos and moves pos past it. Byte strings stay raw byte arrays
+        /// so WriteCanonicalBencode writes them back unchanged; malformed input throws.
+        /// </summary>
+        private static object ParseBencodeValue(byte[] raw, ref int pos)
+        {
+            switch ((char)raw[pos])
+            {
+                case 'd':
+                    pos++;
+                    var dict = new Dictionary<string, object>(StringComparer.Ordinal);
+                    while (raw[pos] != (byte)'e')
+                    {
+                        var key = ParseBencodeValue(raw, ref pos) as byte[]
+                                  ?? throw new InvalidDataException("Ключ словаря bencode не является строкой.");
+                        dict[Encoding.UTF8.GetString(key)] = ParseBencodeValue(raw, ref pos);
+                    }
+                    pos++;
+                    return dict;
+                case 'l':
+                    pos++;
+                    var list = new List<object>();
+                    while (raw[pos] != (byte)'e')
+                        list.Add(ParseBencodeValue(raw, ref pos));
+                    pos++;
+                    return list;
+                case 'i':
+                    var end = Array.IndexOf(raw, (byte)'e', pos);
+                    var number = long.Parse(Encoding.ASCII.GetString(raw, pos + 1, end - pos - 1), System.Globalization.CultureInfo.InvariantCulture);
+                    pos = end + 1;
+                    return number;
+                default:
+                    var colon = Array.IndexOf(raw, (byte)':', pos);
+                    var length = int.Parse(Encoding.ASCII.GetString(raw, pos, colon - pos), System.Globalization.CultureInfo.InvariantCulture);
+                    var value = raw.AsSpan(colon + 1, length).ToArray();
+                    pos = colon + 1 + length;
+                    return value;
+            }
         }
     }
 }

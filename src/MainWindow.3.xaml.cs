@@ -471,4 +471,42 @@ public partial class MainWindow : Window
             }
         }
     }
+
+    /// <summary>
+    /// Puts _settings into the settings controls without marking them changed, then applies the
+    /// theme, scale, volume and CS 1.6 path status.
+    /// </summary>
+    private void ApplySettings()
+    {
+        _suppressSettingsDirty = true;
+        try
+        {
+            BackgroundColorTextBox.Text = _settings.BackgroundColor;
+            AccentColorTextBox.Text = _settings.AccentColor;
+            TextColorTextBox.Text = _settings.TextColor;
+            IntroSoundCheckBox.IsChecked = _settings.IntroSoundEnabled;
+            ClickVolumeSlider.Value = _settings.ClickSoundVolume;
+            WindowScaleSlider.Value = _settings.WindowScale;
+            NickTextBox.Text = _settings.Nickname;
+            GamePathTextBox.Text = _settings.GamePath;
+            LanguageComboBox.SelectedItem = LanguageComboBox.Items.OfType<ComboBoxItem>()
+                .FirstOrDefault(item => item.Tag as string == _settings.Language);
+        }
+        finally
+        {
+            _suppressSettingsDirty = false;
+        }
+
+        ApplyTheme();
+        MainBorder.LayoutTransform = new ScaleTransform(_settings.WindowScale, _settings.WindowScale);
+        ApplyAudioVolume();
+        UpdateCs16PathStatus();
+        _settingsDirty = false;
+    }
+
+    private void MarkSettingsDirty()
+    {
+        if (!_suppressSettingsDirty)
+            _settingsDirty = true;
+    }
 }

@@ -37,16 +37,6 @@ namespace MilaTix
             Timeout = TimeSpan.FromSeconds(15)
         };
 
-        private static readonly string[] AdminStatusMessages =
-        {
-            "Система готова к работе",
-            "Доступ администратора подтверждён",
-            "Контур управления стабилен",
-            "Связь с ядром установлена",
-            "Все системы работают штатно",
-            "Командный интерфейс активен"
-        };
-
         private sealed class GameManifestFile
         {
             public string Path { get; set; } = string.Empty;
@@ -122,6 +112,61 @@ namespace MilaTix
                     ProfileSteamIdText.Text = currentSteamId;
                 }
             }));
+        }
+
+        /// <summary>
+        /// Colours that do not parse fall back to LauncherSettings' defaults.
+        /// </summary>
+        private void ApplyTheme()
+        {
+            var defaults = new LauncherSettings();
+            MainBorder.Background = ParseThemeBrush(_settings.BackgroundColor, defaults.BackgroundColor);
+            MainBorder.BorderBrush = ParseThemeBrush(_settings.AccentColor, defaults.AccentColor);
+            Foreground = ParseThemeBrush(_settings.TextColor, defaults.TextColor);
+        }
+
+        private static System.Windows.Media.SolidColorBrush ParseThemeBrush(string value, string fallback)
+        {
+            try
+            {
+                return new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)WpfColorConverter.ConvertFromString(value));
+            }
+            catch
+            {
+                return new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)WpfColorConverter.ConvertFromString(fallback));
+            }
+        }
+
+        /// <summary>
+        /// The Steam emulator's user config in the game folder (steam_settings is kept by
+        /// RemoveFilesOutsideManifest).
+        /// </summary>
+        private static string GetGseUserConfigPath(string gameFolder) =>
+            Path.Combine(gameFolder, "steam_settings", "configs.user.ini");
+
+        /// <summary>
+        /// The account_steamid value of the saved game folder's Steam emulator config; empty when
+        /// the file or the key is missing.
+        /// </summary>
+        public static string ReadSteamIdFromGseConfig()
+        {
+            try
+            {
+                var configPath = GetGseUserConfigPath(NormalizeGameFolderPath(SettingsManager.Load().GamePath));
+                if (!File.Exists(configPath)) return string.Empty;
+                foreach (var line in File.ReadLines(configPath))
+                {
+                    var trimmed = line.Trim();
+                    if (trimmed.StartsWith("account_steamid=", StringComparison.OrdinalIgnoreCase))
+                        return trimmed["account_steamid=".Length..].Trim();
+                }
+            }
+            catch (Exception ex)
+            {
+                App.Log("[STEAM] Не удалось прочитать Steam ID: " + ex.Message);
+            }
+
+            return string.Empty;
         }
     }
 }

@@ -634,5 +634,258 @@ namespace MilaTix
             ConnectBackgroundVideo.Play();
         }
 
+        public void SetUserData(string nickname, string token)
+        {
+            UserSession.Token = token;
+            UpdateSteamIdAndAdminModeAsync(nickname);
+        }
+
+        private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
+        {
+            // Without a token the constructor has already arranged for this window to close.
+            if (string.IsNullOrEmpty(UserSession.Token)) return;
+
+            // Applied here because the visual tree exists only once the window is loaded.
+            Localization.Apply(this, _settings.Language);
+
+            gameConfig = await ApiClient.GetGameConfigAsync();
+            chernarusGameConfig = await ApiClient.GetGameConfigAsync("chernarus");
+            newHorizonGameConfig = await ApiClient.GetGameConfigAsync("newhorizon");
+            nasdaraGameConfig = await ApiClient.GetGameConfigAsync("nasdara");
+            testServerGameConfig = await ApiClient.GetGameConfigAsync("test");
+            cs16GameConfig = await ApiClient.GetGameConfigAsync("cs16");
+
+            await RefreshChatAsync();
+        }
+
+        /// <summary>
+        /// The hidden LoginWindow shows the ban dialog and shuts the launcher down; this window only
+        /// makes sure that shutdown asks nothing and leaves no game or timer behind.
+        /// </summary>
+        private void HandleBan(string reason)
+        {
+            Dispatcher.Invoke(() =>
+            {
+                App.Log("Обнаружена блокировка аккаунта, лаунчер закрывается.");
+                _allowClose = true;
+                _banCheckTimer?.Stop();
+                _launcherHeartbeatTimer?.Stop();
+                _steamIdSyncTimer?.Stop();
+                _chatTimer?.Stop();
+                SteamIdWindow.IsBanClosing = true;
+                CloseRunningGame();
+            });
+        }
+
+        private async void BanCheckTimer_Tick(object? sender, EventArgs e)
+        {
+            if (!await _banCheckGate.WaitAsync(0)) return;
+            try
+            {
+                // A 403 here raises ApiClient.OnBanDetected, which HandleBan answers.
+                using var response = await ApiClient.GetAsync("/api/user/profile");
+            }
+            catch (Exception ex)
+            {
+                App.Log("[BAN] Ошибка проверки блокировки: " + ex.Message);
+            }
+            finally
+            {
+                _banCheckGate.Release();
+            }
+        }
+
+        private async void LauncherHeartbeatTimer_Tick(object? sender, EventArgs e)
+        {
+            if (!await _launcherHeartbeatGate.WaitAsync(0)) return;
+            try
+            {
+                var body = JsonSerializer.Serialize(new
+                {
+                    steam_id = _currentSteamIdFromGse,
+                    game_running = _runningGameProcess is { HasExited: false }
+                });
+                using var response = await PostLauncherRequestAsync("/launcher/heartbeat", body);
+                if (!response.IsSuccessStatusCode)
+                    App.Log($"[HEARTBEAT] Сервер вернул HTTP {(int)response.StatusCode}");
+            }
+            catch (Exception ex)
+            {
+                App.Log("[HEARTBEAT] Ошибка отправки heartbeat: " + ex.Message);
+            }
+            finally
+            {
+                _launcherHeartbeatGate.Release();
+            }
+        }
+
+        private async void SteamIdSyncTimer_Tick(object? sender, EventArgs e)
+        {
+            if (!await _steamIdSyncGate.WaitAsync(0)) return;
+            try
+            {
+                var steamId = await Data.SteamAdminAuth.RefreshSteamIdAsync();
+                if (steamId != _currentSteamIdFromGse)
+                {
+                    _currentSteamIdFromGse = steamId;
+                    RefreshSteamIdStatusAsync(steamId);
+                }
+            }
+            catch (Exception ex)
+            {
+                App.Log("[STEAM] Ошибка синхронизации Steam ID: " + ex.Message);
+            }
+            finally
+            {
+                _steamIdSyncGate.Release();
+            }
+        }
+
+        private async void ChatTimer_Tick(object? sender, EventArgs e)
+        {
+            await RefreshChatAsync();
+            RefreshPresenceAsync(false);
+        }
+
+        /// <summary>
+        /// Failures are only logged, so closing the launcher never waits on or fails because of
+        /// the server.
+        /// </summary>
+        private async Task RevokeLauncherHeartbeatAsync()
+        {
+            try
+            {
+                using var response = await PostLauncherRequestAsync("/launcher/heartbeat/revoke", "{}");
+                App.Log($"[HEARTBEAT] Отзыв heartbeat: HTTP {(int)response.StatusCode}");
+            }
+            catch (Exception ex)
+            {
+                App.Log("[HEARTBEAT] Ошибка отзыва heartbeat: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// POSTs JSON under API_BASE_URL with the session's Bearer token, and the game token once
+        /// one has been issued.
+        /// </summary>
+        private async Task<HttpResponseMessage> PostLauncherRequestAsync(string path, string jsonBody)
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Post, API_BASE_URL + path)
+            {
+                Content = new StringContent(jsonBody, System.Text.Encoding.UTF8, "application/json")
+            };
+            if (!string.IsNullOrEmpty(UserSession.Token))
+                request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", UserSession.Token);
+            if (!string.IsNullOrEmpty(_currentGameToken))
+                request.Headers.Add("X-Game-Token", _currentGameToken);
+            return await httpClient.SendAsync(request);
+        }
+
+        private async void RefreshPresenceAsync(bool playOnlineReminderSound)
+        {
+            if (_presenceRefreshInProgress) return;
+            _presenceRefreshInProgress = true;
+            try
+            {
+                await _firebaseChat.UpdatePresenceAsync();
+                var onlineCount = await _firebaseChat.GetOnlineCountAsync();
+                OnlineCountText.Text = $"Онлайн: {onlineCount}";
+                if (playOnlineReminderSound)
+                    SystemSounds.Asterisk.Play();
+            }
+            catch (Exception ex)
+            {
+                App.Log("[CHAT] Ошибка обновления онлайна: " + ex.Message);
+            }
+            finally
+            {
+                _presenceRefreshInProgress = false;
+            }
+        }
+
+        private void CloseRunningGame()
+        {
+            try
+            {
+                if (_runningGameProcess is { HasExited: false })
+                {
+                    _runningGameProcess.Kill();
+                    _runningGameProcess.WaitForExit(3000);
+                }
+            }
+            catch (Exception ex)
+            {
+                App.Log("Не удалось закрыть игру: " + ex.Message);
+            }
+            _runningGameProcess = null!;
+        }
+
+        private void CaptureThemeBrushes(DependencyObject root)
+        {
+            foreach (var element in EnumerateVisualTree(root))
+            {
+                if (element is Control control)
+                    _themeBrushes[element] = (control.Background, control.Foreground, control.BorderBrush);
+                else if (element is Border border)
+                    _themeBrushes[element] = (border.Background, null!, border.BorderBrush);
+                else if (element is TextBlock textBlock)
+                    _themeBrushes[element] = (null!, textBlock.Foreground, null!);
+            }
+        }
+
+        private static IEnumerable<DependencyObject> EnumerateVisualTree(DependencyObject root)
+        {
+            yield return root;
+            for (var i = 0; i < VisualTreeHelper.GetChildrenCount(root); i++)
+            {
+                foreach (var child in EnumerateVisualTree(VisualTreeHelper.GetChild(root, i)))
+                    yield return child;
+            }
+        }
+
+        /// <summary>
+        /// Writes a media resource embedded in the launcher to the temp folder, where MediaPlayer
+        /// and MediaElement can open it by path.
+        /// </summary>
+        private static string ExtractEmbeddedAudio(string resourceName, string fileName)
+        {
+            using var resource = typeof(MainWindow).Assembly.GetManifestResourceStream(resourceName)
+                                 ?? throw new System.IO.FileNotFoundException("Ресурс лаунчера не найден.", resourceName);
+            var folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "DalveZo Launcher");
+            System.IO.Directory.CreateDirectory(folder);
+            var path = System.IO.Path.Combine(folder, fileName);
+            using (var file = System.IO.File.Create(path))
+                resource.CopyTo(file);
+            return path;
+        }
+
+        private void PlayClickSound() =>
+            PlayEmbeddedSound(ref _clickSoundPath, "DalveZo.Launcher.Click.wav", "click.wav");
+
+        private void PlayConnectButtonSound() =>
+            PlayEmbeddedSound(ref _connectButtonSoundPath, "DalveZo.Launcher.Connect.wav", "connect.wav");
+
+        /// <summary>
+        /// The sound is extracted on first use only; a sound that fails is logged and never stops
+        /// the action that played it.
+        /// </summary>
+        private void PlayEmbeddedSound(ref string soundPath, string resourceName, string fileName)
+        {
+            try
+            {
+                soundPath ??= ExtractEmbeddedAudio(resourceName, fileName);
+                _audioPlayer.Open(new Uri(soundPath, UriKind.Absolute));
+                _audioPlayer.Play();
+            }
+            catch (Exception ex)
+            {
+                App.Log($"Не удалось воспроизвести звук {fileName}: {ex.Message}");
+            }
+        }
+
+        private void ApplyAudioVolume()
+        {
+            _audioPlayer.Volume = _settings.ClickSoundVolume;
+        }
     }
 }

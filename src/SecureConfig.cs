@@ -9,7 +9,7 @@ namespace MilaTix
 
         public static string GetApiBaseUrl()
         {
-            return ApiBaseUrl;
+            return Environment.GetEnvironmentVariable("DALVEZO_API_URL") ?? ApiBaseUrl;
         }
     }
 }

@@ -10,8 +10,8 @@ namespace MilaTix
     public static class TorrentGameDownloader
     {
         private const int PreferredPeerPort = 21242;
-        private const string VdsPeerAddress = "203.0.113.10";
-        private const string VdsHttpTrackerUrl = "http://203.0.113.10:6969/announce";
+        private static readonly string VdsPeerAddress = Environment.GetEnvironmentVariable("DALVEZO_VDS_ADDRESS") ?? "203.0.113.10";
+        private static readonly string VdsHttpTrackerUrl = $"http://{VdsPeerAddress}:6969/announce";
 
         // Seeding engine state
         private static ClientEngine _seedingEngine;
@@ -450,7 +450,7 @@ namespace MilaTix
             }
         }
 
-        private static string FormatTransferSpeed(double bytesPerSecond)
+        internal static string FormatTransferSpeed(double bytesPerSecond)
         {
             if (bytesPerSecond <= 0)
             {
