@@ -7,8 +7,8 @@ public partial class LaunchWarningWindow : Window
     public LaunchWarningWindow(string message)
     {
         InitializeComponent();
-        // Applied before the message is set, so the caller's text is shown as given and not passed
-        // through the dictionary.
+        // The walk runs once the window is loaded, after the message is set, so a message that is a
+        // dictionary key is translated too.
         Localization.Apply(this, SettingsManager.Load().Language);
         WarningText.Text = message;
     }

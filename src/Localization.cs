@@ -193,12 +193,24 @@ namespace MilaTix
         {
             // Any language other than "en" or "uk" falls back to "ru".
             CurrentLanguage = language == "en" || language == "uk" ? language : "ru";
+            // Called from a constructor, a window has no visual tree yet, so the walk waits for
+            // Loaded.
+            if (root is FrameworkElement { IsLoaded: false } element)
+            {
+                void ApplyWhenLoaded(object sender, RoutedEventArgs e)
+                {
+                    element.Loaded -= ApplyWhenLoaded;
+                    ApplyToTree(element);
+                }
+                element.Loaded += ApplyWhenLoaded;
+                return;
+            }
             ApplyToTree(root);
         }
 
         /// <summary>
-        /// Walks the visual tree, so a window has to be laid out for its controls to be reached;
-        /// content that is not a string is left alone.
+        /// Walks the visual tree, which a window has only once it is loaded (Apply waits for
+        /// that); content that is not a string is left alone.
         /// </summary>
         private static void ApplyToTree(DependencyObject element)
         {

@@ -67,6 +67,7 @@ namespace MilaTix
 
         private void ApplySettingsToUI()
         {
+            RememberMeCheckBox.IsChecked = _settings.RememberMe;
         }
 
 
@@ -194,7 +195,7 @@ namespace MilaTix
             catch { /* если не получилось — просто не сохраняем */ }
         }
 
-        private void ClearSession()
+        internal static void ClearSession()
         {
             // Unlike SaveSession, this has no catch, so a failed delete throws to the caller.
             if (File.Exists(sessionFile)) File.Delete(sessionFile);
@@ -290,6 +291,7 @@ namespace MilaTix
             UserSession.Nickname = email;
             UserSession.Email = email;
             _settings.Nickname = email;
+            _settings.RememberMe = RememberMeCheckBox.IsChecked == true;
             SettingsManager.Save(_settings);
 
             // The session file is written only when the box is checked and deleted otherwise.
@@ -388,6 +390,7 @@ namespace MilaTix
                 UserSession.Email = email;       // Почта для входа
 
                 _settings.Nickname = nickname;
+                _settings.RememberMe = RememberMeCheckBox.IsChecked == true;
                 SettingsManager.Save(_settings);
 
                 if (RememberMeCheckBox.IsChecked == true)

@@ -186,6 +186,8 @@ namespace MilaTix
                         SetVerificationUi(true, status, percent, speed);
                     }, verificationCts.Token))
                     {
+                        // A cancelled download also returns false; it ends as a cancelled check.
+                        verificationCts.Token.ThrowIfCancellationRequested();
                         _lastVerificationError = "Не удалось загрузить недостающие файлы игры.";
                         App.Log(_lastVerificationError + " URL: " + torrentUrl);
                         SetVerificationUi(true, "Ошибка загрузки файлов", 0, _lastVerificationError);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -208,6 +209,141 @@ public partial class MainWindow : Window
         }
     }
 
+    private async void ServerConnectButton_Click(object sender, RoutedEventArgs e)
+    {
+        PlayConnectButtonSound();
+        // One connect at a time: a second click while the files are checked does nothing.
+        if (_connectInProgress) return;
+
+        selectedGameConfig = (sender as FrameworkElement)?.Tag switch
+        {
+            "chernarus" => chernarusGameConfig,
+            "newhorizon" => newHorizonGameConfig,
+            "nasdara" => nasdaraGameConfig,
+            "test" => testServerGameConfig,
+            _ => gameConfig
+        };
+        if (selectedGameConfig is null ||
+            Uri.CheckHostName(selectedGameConfig.ServerIp) == UriHostNameType.Unknown ||
+            !int.TryParse(selectedGameConfig.ServerPort, out var port) ||
+            port is < 1 or > 65535)
+        {
+            System.Windows.MessageBox.Show("Backend не вернул корректные параметры сервера.", "Сервер недоступен", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+
+        var nick = NickTextBox?.Text?.Trim() ?? string.Empty;
+        if (string.IsNullOrEmpty(nick))
+        {
+            System.Windows.MessageBox.Show("Введите ник или логин!", "Внимание", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+        if (!IsEnglishNickname(nick))
+        {
+            System.Windows.MessageBox.Show("Никнейм должен содержать только английские буквы, цифры и знак _.", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+
+        _connectInProgress = true;
+        try
+        {
+            _connectBackgroundVideoPath ??= ExtractEmbeddedAudio("DalveZo.Launcher.Connect.mp4", "connect.mp4");
+            ConnectBackgroundVideo.Source = new Uri(_connectBackgroundVideoPath, UriKind.Absolute);
+            ConnectBackgroundVideo.Visibility = Visibility.Visible;
+            ConnectBackgroundVideo.Play();
+
+            // The check may rewrite files that the seed holds open, so seeding stops first.
+            var gameFolder = NormalizeGameFolderPath(_settings.GamePath);
+            await TorrentGameDownloader.StopSeedingAsync();
+            if (!await VerifyGameFilesAsync(gameFolder))
+            {
+                ShowLaunchWarning(string.IsNullOrEmpty(_lastVerificationError)
+                    ? "Файлы игры не прошли проверку. Попробуйте ещё раз."
+                    : _lastVerificationError);
+                return;
+            }
+            _ = TorrentGameDownloader.StartSeedingAsync(gameFolder, _lastVerifiedTorrentUrl);
+
+            using (var response = await PostLauncherRequestAsync("/game/token", JsonSerializer.Serialize(new { serverId = selectedGameConfig.ServerId })))
+            {
+                if (!response.IsSuccessStatusCode)
+                {
+                    ShowLaunchWarning(await ApiClient.GetErrorMessageAsync(response, "Запуск игры"));
+                    return;
+                }
+                using var reply = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
+                _currentGameToken = reply.RootElement.GetProperty("token").GetString() ?? string.Empty;
+            }
+
+            var executablePath = TryResolveGameExecutablePath(gameFolder);
+            if (executablePath is null)
+            {
+                ShowLaunchWarning("DayZ_x64.exe не найден. Укажите папку с игрой в настройках.");
+                return;
+            }
+            var executableFolder = Path.GetDirectoryName(executablePath) ?? gameFolder;
+
+            // The token files are deleted by a helper process once the launcher exits.
+            _clientLaunchTokenFile = Path.Combine(executableFolder, "launch_token.txt");
+            _dayzLaunchTokenFile = Path.Combine(gameFolder, "Profiles", "launch_token.txt");
+            _localDayzLaunchTokenFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DayZ", "launch_token.txt");
+            _tempGameTokenFile = Path.Combine(Path.GetTempPath(), "dalvezo_launch_token.txt");
+            foreach (var tokenFile in new[] { _clientLaunchTokenFile, _dayzLaunchTokenFile, _localDayzLaunchTokenFile, _tempGameTokenFile })
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(tokenFile)!);
+                File.WriteAllText(tokenFile, _currentGameToken);
+            }
+            App.StartTokenCleanupWatcher(_clientLaunchTokenFile, _dayzLaunchTokenFile, _localDayzLaunchTokenFile, _tempGameTokenFile);
+
+            App.Log($"Запуск DayZ: {selectedGameConfig.ServerIp}:{port}, ник={nick}");
+            var start = new ProcessStartInfo(executablePath)
+            {
+                WorkingDirectory = executableFolder,
+                UseShellExecute = false
+            };
+            start.ArgumentList.Add($"-connect={selectedGameConfig.ServerIp}");
+            start.ArgumentList.Add($"-port={selectedGameConfig.ServerPort}");
+            start.ArgumentList.Add($"-name={nick}");
+            if (selectedGameConfig.Mods is { Length: > 0 })
+                start.ArgumentList.Add($"-mod={string.Join(";", selectedGameConfig.Mods)}");
+            foreach (var argument in (selectedGameConfig.ExtraArguments ?? string.Empty).Split(' ', StringSplitOptions.RemoveEmptyEntries))
+                start.ArgumentList.Add(argument);
+            _runningGameProcess = Process.Start(start)!;
+
+            // The Steam ID window brings the launcher back.
+            _runningGameWindow = new SteamIdWindow(_currentSteamIdFromGse, _runningGameProcess);
+            _runningGameWindow.Show();
+            Hide();
+        }
+        catch (Exception ex)
+        {
+            App.ShowTechnicalError("запуск DayZ", ex);
+        }
+        finally
+        {
+            ConnectBackgroundVideo.Stop();
+            ConnectBackgroundVideo.Visibility = Visibility.Collapsed;
+            _connectInProgress = false;
+        }
+    }
+
+    private void ShowLaunchWarning(string message)
+    {
+        new LaunchWarningWindow(message) { Owner = this }.ShowDialog();
+    }
+
+    /// <summary>
+    /// While a check runs the button cancels it; otherwise it hides the panel.
+    /// </summary>
+    private void VerificationCloseButton_Click(object sender, RoutedEventArgs e)
+    {
+        PlayClickSound();
+        if (_verificationCts != null)
+            _verificationCts.Cancel();
+        else
+            VerificationPanel.Visibility = Visibility.Collapsed;
+    }
+
     private void UpdateCs16PathStatus()
     {
         if (Cs16PathButton is null) return;
@@ -256,6 +392,59 @@ public partial class MainWindow : Window
         SettingsManager.Save(_settings);
         UpdateCs16PathStatus();
     }
+    private void SaveSettingsButton_Click(object sender, RoutedEventArgs e)
+    {
+        PlayClickSound();
+        // The click volume is stored as the slider moves, so it is not read again here.
+        _settings.BackgroundColor = BackgroundColorTextBox.Text.Trim();
+        _settings.AccentColor = AccentColorTextBox.Text.Trim();
+        _settings.TextColor = TextColorTextBox.Text.Trim();
+        _settings.IntroSoundEnabled = IntroSoundCheckBox.IsChecked == true;
+        _settings.WindowScale = WindowScaleSlider.Value;
+        _settings.Nickname = NickTextBox.Text.Trim();
+        _settings.GamePath = NormalizeGameFolderPath(GamePathTextBox.Text);
+        _settings.Language = (LanguageComboBox.SelectedItem as ComboBoxItem)?.Tag as string ?? "ru";
+        SettingsManager.Save(_settings);
+        ApplySettings();
+    }
+
+    /// <summary>
+    /// Forgets the saved session and returns to the sign-in window; the launcher keeps running.
+    /// </summary>
+    private void LogoutButton_Click(object sender, RoutedEventArgs e)
+    {
+        PlayClickSound();
+        // Closed before the session is cleared, so the heartbeat revoke still carries the token.
+        _loggingOut = true;
+        _allowClose = true;
+        Close();
+
+        LoginWindow.ClearSession();
+        ApiClient.AuthToken = string.Empty;
+        ApiClient.RefreshToken = string.Empty;
+        UserSession.Clear();
+
+        // The sign-in window that opened this one is only hidden.
+        var login = System.Windows.Application.Current.Windows.OfType<LoginWindow>().FirstOrDefault() ?? new LoginWindow();
+        login.Show();
+    }
+
+    private async void ChatSendButton_Click(object sender, RoutedEventArgs e)
+    {
+        PlayClickSound();
+        try
+        {
+            await _firebaseChat.SendMessageAsync(ChatInputTextBox.Text);
+            ChatInputTextBox.Clear();
+            await RefreshChatAsync();
+        }
+        catch (Exception ex)
+        {
+            App.Log("[CHAT] Ошибка отправки сообщения: " + ex.Message);
+            System.Windows.MessageBox.Show("Не удалось отправить сообщение: " + ex.Message, "Чат", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+    }
+
     private void CloseSettingsButton_Click(object sender, RoutedEventArgs e)
     {
         PlayClickSound();

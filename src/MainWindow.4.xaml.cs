@@ -141,8 +141,8 @@ namespace MilaTix
         /// The Steam emulator's user config in the game folder (steam_settings is kept by
         /// RemoveFilesOutsideManifest).
         /// </summary>
-        private static string GetGseUserConfigPath(string gameFolder) =>
-            Path.Combine(gameFolder, "steam_settings", "configs.user.ini");
+        private static string GetGseUserConfigPath() =>
+            Path.Combine(NormalizeGameFolderPath(SettingsManager.Load().GamePath), "steam_settings", "configs.user.ini");
 
         /// <summary>
         /// The account_steamid value of the saved game folder's Steam emulator config; empty when
@@ -152,7 +152,7 @@ namespace MilaTix
         {
             try
             {
-                var configPath = GetGseUserConfigPath(NormalizeGameFolderPath(SettingsManager.Load().GamePath));
+                var configPath = GetGseUserConfigPath();
                 if (!File.Exists(configPath)) return string.Empty;
                 foreach (var line in File.ReadLines(configPath))
                 {
@@ -167,6 +167,65 @@ namespace MilaTix
             }
 
             return string.Empty;
+        }
+
+        /// <summary>
+        /// Writes account_steamid into the emulator config, keeping its other lines; a missing file
+        /// is created with the [user::general] section.
+        /// </summary>
+        private static void WriteSteamIdToGseConfig(string steamId)
+        {
+            var configPath = GetGseUserConfigPath();
+            var lines = File.Exists(configPath) ? File.ReadAllLines(configPath).ToList() : new List<string>();
+            var keyLine = lines.FindIndex(line => line.Trim().StartsWith("account_steamid=", StringComparison.OrdinalIgnoreCase));
+            if (keyLine >= 0)
+            {
+                lines[keyLine] = "account_steamid=" + steamId;
+            }
+            else
+            {
+                var section = lines.FindIndex(line => line.Trim().Equals("[user::general]", StringComparison.OrdinalIgnoreCase));
+                if (section < 0)
+                {
+                    lines.Add("[user::general]");
+                    section = lines.Count - 1;
+                }
+                lines.Insert(section + 1, "account_steamid=" + steamId);
+            }
+
+            Directory.CreateDirectory(Path.GetDirectoryName(configPath)!);
+            File.WriteAllLines(configPath, lines);
+        }
+
+        /// <summary>
+        /// On, the admin Steam ID replaces the player's own in the emulator config; off, the
+        /// player's own is written back.
+        /// </summary>
+        private void AdminSteamToggle_Click(object sender, RoutedEventArgs e)
+        {
+            var enable = AdminSteamToggle.IsChecked == true;
+            if (enable)
+                _normalSteamId = ReadSteamIdFromGseConfig();
+            var steamId = enable ? _adminSteamId : _normalSteamId;
+            try
+            {
+                WriteSteamIdToGseConfig(steamId);
+            }
+            catch (Exception ex)
+            {
+                AdminSteamToggle.IsChecked = !enable;
+                App.ShowTechnicalError("переключение Steam ID администратора", ex);
+                return;
+            }
+
+            _adminSteamMode = enable;
+            if (enable)
+                PlayEmbeddedSound(ref _adminSteamOnAudioPath, "DalveZo.Launcher.AdminSteamOn.wav", "admin-steam-on.wav");
+            else
+                PlayEmbeddedSound(ref _adminSteamOffAudioPath, "DalveZo.Launcher.AdminSteamOff.wav", "admin-steam-off.wav");
+            ApplyTransformerTheme(enable);
+            SetAdminBackground(enable);
+            RefreshSteamIdStatusAsync(steamId);
         }
     }
 }

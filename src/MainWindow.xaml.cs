@@ -103,6 +103,7 @@ namespace MilaTix
         private Process _runningGameProcess;
         private SteamIdWindow _runningGameWindow;
         private bool _allowClose;
+        private bool _loggingOut;
         private string _clientLaunchTokenFile;
         private string _dayzLaunchTokenFile;
         private string _localDayzLaunchTokenFile;
@@ -206,7 +207,9 @@ namespace MilaTix
 
                 _discordPresence.Dispose();
                 _ = RevokeLauncherHeartbeatAsync();
-                Application.Current.Shutdown();
+                // A log-out returns to the sign-in window instead of ending the launcher.
+                if (!_loggingOut)
+                    Application.Current.Shutdown();
             };
         }
 
@@ -647,6 +650,32 @@ namespace MilaTix
 
             // Applied here because the visual tree exists only once the window is loaded.
             Localization.Apply(this, _settings.Language);
+
+            var update = await UpdateManager.CheckForUpdateAsync();
+            if (update != null)
+                new UpdateWindow(update) { Owner = this }.ShowDialog();
+
+            try
+            {
+                using var response = await ApiClient.GetAsync("/api/user/profile");
+                if (response.IsSuccessStatusCode)
+                {
+                    using var profile = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
+                    var root = profile.RootElement;
+                    _adminSteamId = root.TryGetProperty("admin_steam_id", out var adminSteamId) && adminSteamId.ValueKind == JsonValueKind.String
+                        ? adminSteamId.GetString() ?? string.Empty
+                        : string.Empty;
+                    // Admin mode needs a Steam ID to switch to, so is_admin alone is not enough.
+                    _isAdmin = root.TryGetProperty("is_admin", out var isAdmin) && isAdmin.ValueKind == JsonValueKind.True
+                               && !string.IsNullOrWhiteSpace(_adminSteamId);
+                    profileLoaded = true;
+                }
+            }
+            catch (Exception ex)
+            {
+                App.Log("Не удалось загрузить профиль: " + ex.Message);
+            }
+            AdminSteamToggle.Visibility = _isAdmin ? Visibility.Visible : Visibility.Collapsed;
 
             gameConfig = await ApiClient.GetGameConfigAsync();
             chernarusGameConfig = await ApiClient.GetGameConfigAsync("chernarus");
