@@ -68,6 +68,7 @@ public sealed class FirebaseChatService
         foreach (var property in document.RootElement.EnumerateObject())
         {
             if (property.Value.TryGetProperty("LastSeen", out var lastSeen) &&
+                lastSeen.ValueKind == JsonValueKind.Number &&
                 lastSeen.TryGetInt64(out var value) &&
                 value >= threshold)
             {

@@ -59,7 +59,7 @@ namespace MilaTix
             return System.Text.RegularExpressions.Regex.Replace(
                 sanitized,
                 @"(?i)(?:C:\\Users\\)[^\\ ]+",
-                @"C:\\Users\\[скрыто]");
+                @"C:\Users\[скрыто]");
         }
     }
 }

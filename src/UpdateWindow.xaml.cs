@@ -289,11 +289,4 @@ del /f /q ""%~f0""
             return $"{len:0.##} {sizes[order]}";
         }
     }
-
-    public class VersionInfo
-    {
-        public string Version { get; set; } = "";
-        public string DownloadUrl { get; set; } = "";
-        public string Changelog { get; set; } = "";
-    }
 }
