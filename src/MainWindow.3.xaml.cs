@@ -159,10 +159,7 @@ public partial class MainWindow : Window
         PlayConnectButtonSound();
         // The server address comes from the backend config; the host must parse as a hostname or
         // IP and the port must be within 1..65535, otherwise nothing is launched.
-        if (cs16GameConfig is null ||
-            Uri.CheckHostName(cs16GameConfig.ServerIp) == UriHostNameType.Unknown ||
-            !int.TryParse(cs16GameConfig.ServerPort, out var port) ||
-            port is < 1 or > 65535)
+        if (!TryGetServerPort(cs16GameConfig, out var port))
         {
             System.Windows.MessageBox.Show("Backend не вернул корректные параметры CS 1.6.", "Сервер недоступен", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
@@ -175,19 +172,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var nick = NickTextBox?.Text?.Trim() ?? string.Empty;
-        if (string.IsNullOrEmpty(nick))
-        {
-            System.Windows.MessageBox.Show("Введите ник или логин!", "Внимание", MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
-        }
-        // Nicknames are limited to English letters, digits and underscore before they reach the
-        // "+name" argument.
-        if (!IsEnglishNickname(nick))
-        {
-            System.Windows.MessageBox.Show("Никнейм должен содержать только английские буквы, цифры и знак _.", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
-        }
+        if (!TryGetLaunchNickname(out var nick)) return;
 
         try
         {
@@ -223,26 +208,12 @@ public partial class MainWindow : Window
             "test" => testServerGameConfig,
             _ => gameConfig
         };
-        if (selectedGameConfig is null ||
-            Uri.CheckHostName(selectedGameConfig.ServerIp) == UriHostNameType.Unknown ||
-            !int.TryParse(selectedGameConfig.ServerPort, out var port) ||
-            port is < 1 or > 65535)
+        if (!TryGetServerPort(selectedGameConfig, out var port))
         {
             System.Windows.MessageBox.Show("Backend не вернул корректные параметры сервера.", "Сервер недоступен", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
-
-        var nick = NickTextBox?.Text?.Trim() ?? string.Empty;
-        if (string.IsNullOrEmpty(nick))
-        {
-            System.Windows.MessageBox.Show("Введите ник или логин!", "Внимание", MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
-        }
-        if (!IsEnglishNickname(nick))
-        {
-            System.Windows.MessageBox.Show("Никнейм должен содержать только английские буквы, цифры и знак _.", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
-        }
+        if (!TryGetLaunchNickname(out var nick)) return;
 
         _connectInProgress = true;
         try
@@ -342,6 +313,39 @@ public partial class MainWindow : Window
             _verificationCts.Cancel();
         else
             VerificationPanel.Visibility = Visibility.Collapsed;
+    }
+
+    /// <summary>
+    /// The server address comes from the backend config; the host must parse as a hostname or IP
+    /// and the port must be within 1..65535.
+    /// </summary>
+    private static bool TryGetServerPort(GameConfig? config, out int port)
+    {
+        port = 0;
+        return config is not null &&
+               Uri.CheckHostName(config.ServerIp) != UriHostNameType.Unknown &&
+               int.TryParse(config.ServerPort, out port) &&
+               port is >= 1 and <= 65535;
+    }
+
+    /// <summary>
+    /// Reads the nickname box. Nicknames are limited to English letters, digits and underscore
+    /// before they reach the game's name argument; otherwise a message is shown.
+    /// </summary>
+    private bool TryGetLaunchNickname(out string nick)
+    {
+        nick = NickTextBox?.Text?.Trim() ?? string.Empty;
+        if (string.IsNullOrEmpty(nick))
+        {
+            System.Windows.MessageBox.Show("Введите ник или логин!", "Внимание", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return false;
+        }
+        if (!IsEnglishNickname(nick))
+        {
+            System.Windows.MessageBox.Show("Никнейм должен содержать только английские буквы, цифры и знак _.", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return false;
+        }
+        return true;
     }
 
     private void UpdateCs16PathStatus()

@@ -706,28 +706,36 @@ namespace MilaTix
             });
         }
 
-        private async void BanCheckTimer_Tick(object? sender, EventArgs e)
+        /// <summary>
+        /// Runs one timer tick, skipped while the previous tick of the same timer still runs; a
+        /// failure is logged.
+        /// </summary>
+        private static async Task RunTickAsync(SemaphoreSlim gate, string failureMessage, Func<Task> tick)
         {
-            if (!await _banCheckGate.WaitAsync(0)) return;
+            if (!await gate.WaitAsync(0)) return;
             try
             {
-                // A 403 here raises ApiClient.OnBanDetected, which HandleBan answers.
-                using var response = await ApiClient.GetAsync("/api/user/profile");
+                await tick();
             }
             catch (Exception ex)
             {
-                App.Log("[BAN] Ошибка проверки блокировки: " + ex.Message);
+                App.Log(failureMessage + ex.Message);
             }
             finally
             {
-                _banCheckGate.Release();
+                gate.Release();
             }
         }
 
-        private async void LauncherHeartbeatTimer_Tick(object? sender, EventArgs e)
-        {
-            if (!await _launcherHeartbeatGate.WaitAsync(0)) return;
-            try
+        private async void BanCheckTimer_Tick(object? sender, EventArgs e) =>
+            await RunTickAsync(_banCheckGate, "[BAN] Ошибка проверки блокировки: ", async () =>
+            {
+                // A 403 here raises ApiClient.OnBanDetected, which HandleBan answers.
+                using var response = await ApiClient.GetAsync("/api/user/profile");
+            });
+
+        private async void LauncherHeartbeatTimer_Tick(object? sender, EventArgs e) =>
+            await RunTickAsync(_launcherHeartbeatGate, "[HEARTBEAT] Ошибка отправки heartbeat: ", async () =>
             {
                 var body = JsonSerializer.Serialize(new
                 {
@@ -737,21 +745,10 @@ namespace MilaTix
                 using var response = await PostLauncherRequestAsync("/launcher/heartbeat", body);
                 if (!response.IsSuccessStatusCode)
                     App.Log($"[HEARTBEAT] Сервер вернул HTTP {(int)response.StatusCode}");
-            }
-            catch (Exception ex)
-            {
-                App.Log("[HEARTBEAT] Ошибка отправки heartbeat: " + ex.Message);
-            }
-            finally
-            {
-                _launcherHeartbeatGate.Release();
-            }
-        }
+            });
 
-        private async void SteamIdSyncTimer_Tick(object? sender, EventArgs e)
-        {
-            if (!await _steamIdSyncGate.WaitAsync(0)) return;
-            try
+        private async void SteamIdSyncTimer_Tick(object? sender, EventArgs e) =>
+            await RunTickAsync(_steamIdSyncGate, "[STEAM] Ошибка синхронизации Steam ID: ", async () =>
             {
                 var steamId = await Data.SteamAdminAuth.RefreshSteamIdAsync();
                 if (steamId != _currentSteamIdFromGse)
@@ -759,16 +756,7 @@ namespace MilaTix
                     _currentSteamIdFromGse = steamId;
                     RefreshSteamIdStatusAsync(steamId);
                 }
-            }
-            catch (Exception ex)
-            {
-                App.Log("[STEAM] Ошибка синхронизации Steam ID: " + ex.Message);
-            }
-            finally
-            {
-                _steamIdSyncGate.Release();
-            }
-        }
+            });
 
         private async void ChatTimer_Tick(object? sender, EventArgs e)
         {
