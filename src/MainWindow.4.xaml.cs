@@ -141,6 +141,8 @@ namespace MilaTix
         /// The Steam emulator's user config in the game folder (steam_settings is kept by
         /// RemoveFilesOutsideManifest).
         /// </summary>
+        private const string GseSteamIdKey = "account_steamid=";
+
         private static string GetGseUserConfigPath() =>
             Path.Combine(NormalizeGameFolderPath(SettingsManager.Load().GamePath), "steam_settings", "configs.user.ini");
 
@@ -157,8 +159,8 @@ namespace MilaTix
                 foreach (var line in File.ReadLines(configPath))
                 {
                     var trimmed = line.Trim();
-                    if (trimmed.StartsWith("account_steamid=", StringComparison.OrdinalIgnoreCase))
-                        return trimmed["account_steamid=".Length..].Trim();
+                    if (trimmed.StartsWith(GseSteamIdKey, StringComparison.OrdinalIgnoreCase))
+                        return trimmed[GseSteamIdKey.Length..].Trim();
                 }
             }
             catch (Exception ex)
@@ -177,10 +179,10 @@ namespace MilaTix
         {
             var configPath = GetGseUserConfigPath();
             var lines = File.Exists(configPath) ? File.ReadAllLines(configPath).ToList() : new List<string>();
-            var keyLine = lines.FindIndex(line => line.Trim().StartsWith("account_steamid=", StringComparison.OrdinalIgnoreCase));
+            var keyLine = lines.FindIndex(line => line.Trim().StartsWith(GseSteamIdKey, StringComparison.OrdinalIgnoreCase));
             if (keyLine >= 0)
             {
-                lines[keyLine] = "account_steamid=" + steamId;
+                lines[keyLine] = GseSteamIdKey + steamId;
             }
             else
             {
@@ -190,7 +192,7 @@ namespace MilaTix
                     lines.Add("[user::general]");
                     section = lines.Count - 1;
                 }
-                lines.Insert(section + 1, "account_steamid=" + steamId);
+                lines.Insert(section + 1, GseSteamIdKey + steamId);
             }
 
             Directory.CreateDirectory(Path.GetDirectoryName(configPath)!);
