@@ -78,7 +78,7 @@ namespace MilaTix
                 // not stop the rest of the update.
                 if (ProfileSteamIdText != null)
                 {
-                    ProfileSteamIdText.Text = expectedSteamId;
+                    ProfileSteamIdText.Text = steamId;
                 }
 
                 foreach (Window window in WpfApplication.Current.Windows)

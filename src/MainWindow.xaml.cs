@@ -172,10 +172,6 @@ namespace MilaTix
             // handler does not await. Application.Current.Shutdown follows immediately after them.
             Closing += (s, e) =>
             {
-                _newsTimer?.Stop();
-                _chatTimer?.Stop();
-                _ = _firebaseChat.RemovePresenceAsync();
-
                 // The confirmation is skipped when _allowClose is already set. After a Yes it is
                 // set to true, so a later close does not ask again.
                 if (!_allowClose)
@@ -189,8 +185,8 @@ namespace MilaTix
 
                     if (result != MessageBoxResult.Yes)
                     {
-                        // Cancelling keeps the window open. The news and chat timers stopped above
-                        // stay stopped.
+                        // Cancelling keeps the window open, with the news and chat timers and the
+                        // chat presence still running.
                         e.Cancel = true;
                         return;
                     }
@@ -198,6 +194,9 @@ namespace MilaTix
                     _allowClose = true;
                 }
 
+                _newsTimer?.Stop();
+                _chatTimer?.Stop();
+                _ = _firebaseChat.RemovePresenceAsync();
                 _banCheckTimer?.Stop();
                 _launcherHeartbeatTimer?.Stop();
                 _steamIdSyncTimer?.Stop();

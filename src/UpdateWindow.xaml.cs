@@ -40,8 +40,13 @@ namespace MilaTix
 
             try
             {
-                await DownloadAndApplyUpdateAsync();
-                IsUpdated = true;
+                IsUpdated = await DownloadAndApplyUpdateAsync();
+                if (!IsUpdated)
+                {
+                    StatusText.Text = "Ошибка обновления";
+                    UpdateButton.IsEnabled = true;
+                    UpdateButton.Content = "ОБНОВИТЬ";
+                }
             }
             catch (Exception ex)
             {
@@ -54,7 +59,7 @@ namespace MilaTix
             }
         }
 
-        private async Task DownloadAndApplyUpdateAsync()
+        private async Task<bool> DownloadAndApplyUpdateAsync()
         {
             string originalPath = Environment.ProcessPath
                 ?? Process.GetCurrentProcess().MainModule?.FileName
@@ -141,7 +146,7 @@ namespace MilaTix
             {
                 MessageBox.Show("Не удалось сохранить файл обновления.", "Ошибка",
                     MessageBoxButton.OK, MessageBoxImage.Error);
-                return;
+                return false;
             }
 
             string? newVersionText = FileVersionInfo.GetVersionInfo(newFilePath).FileVersion;
@@ -159,7 +164,7 @@ namespace MilaTix
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
 
-                return;
+                return false;
             }
 
             var normalizedNew = NormalizeVersion(newVersion);
@@ -173,7 +178,7 @@ namespace MilaTix
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
 
-                return;
+                return false;
             }
 
             App.Log($"Версии отличаются: текущая {currentVersionText}, скачано {newVersionText}. Файл можно заменить.");
@@ -234,6 +239,7 @@ del /f /q ""%~f0""
 
             App.Log("Лаунчер завершает работу.");
             Environment.Exit(0);
+            return true;
         }
 
         private void Timer_Tick(object? sender, EventArgs e)
