@@ -44,7 +44,7 @@ namespace MilaTix
             ["Нажмите для покупки V.I.P аккаунта"] = "Click to purchase a V.I.P account",
             ["Закрыть можно через 30 сек"] = "You can close this in 30 sec",
             ["Закрыть"] = "Close",
-            ["АВТОРИЗАЦИЯ"] = "LOGIN",
+            ["АВТОРИЗАЦИЯ"] = "AUTHORIZATION",
             ["Email (Gmail)"] = "Email (Gmail)",
             ["Пароль"] = "Password",
             ["Показать"] = "Show",
@@ -110,7 +110,7 @@ namespace MilaTix
             ["СПИСОК СЕРВЕРОВ"] = "СПИСОК СЕРВЕРІВ",
             ["🎮 Другие игры"] = "🎮 ІНШІ ІГРИ",
             ["ДРУГИЕ ИГРЫ"] = "ІНШІ ІГРИ",
-            ["Карта: Namalsk  |  Онлайн: 0/60"] = "Мапа: Namalsk  |  Онлайн: 0/60",
+            ["Карта: Namalsk  |  Онлайн: 23/30"] = "Мапа: Namalsk  |  Онлайн: 23/30",
             ["ПОДКЛЮЧИТЬСЯ"] = "ПІДКЛЮЧИТИСЯ",
             ["💳 Поддержать проект"] = "💳 ПІДТРИМАТИ ПРОЄКТ",
             ["ПРОФИЛЬ ИГРОКА"] = "ПРОФІЛЬ ГРАВЦЯ",
@@ -168,9 +168,8 @@ namespace MilaTix
                 return value;
 
             string russian = value;
-            // With no break, a value matched by several keys resolves to the last one in
-            // enumeration order; "LOGIN", for instance, is the value of both "АВТОРИЗАЦИЯ" and
-            // "ВОЙТИ".
+            // With no break, a value matched by several keys would resolve to the last one in
+            // enumeration order, so each display text belongs to one key only.
             foreach (var pair in English)
                 if (pair.Value == russian)
                     russian = pair.Key;

@@ -206,7 +206,16 @@ namespace MilaTix
             // With no saved token, auto-login is skipped and the user signs in by hand.
             if (string.IsNullOrEmpty(ApiClient.AuthToken)) return;
 
-            var checkResp = await ApiClient.GetAsync("/api/user/profile");
+            HttpResponseMessage checkResp;
+            try
+            {
+                checkResp = await ApiClient.GetAsync("/api/user/profile");
+            }
+            catch (Exception ex)
+            {
+                ShowRequestError(ex, "Вход в аккаунт");
+                return;
+            }
 
             if (checkResp.IsSuccessStatusCode)
             {

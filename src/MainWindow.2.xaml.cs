@@ -281,7 +281,7 @@ namespace MilaTix
                 }
                 return allOk;
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (verificationCts.Token.IsCancellationRequested)
             {
                 // Cancelling clears the error, so the finally block skips the "stopped" status and
                 // "Проверка отменена" stays on screen.
