@@ -135,6 +135,7 @@ namespace MilaTix
 
                 // Add as seeding manager
                 var torrent = Torrent.Load(tempTorrentPath);
+                File.Delete(tempTorrentPath);
                 var managerSettings = new TorrentSettingsBuilder
                 {
                     AllowDht = true,
@@ -172,6 +173,7 @@ namespace MilaTix
                     {
                         await engine.StopAllAsync();
                         engine.Dispose();
+                        Directory.Delete(engine.Settings.CacheDirectory, true);
                     }
                 }
                 catch { }
@@ -218,6 +220,7 @@ namespace MilaTix
                 {
                     await engine.StopAllAsync();
                     engine.Dispose();
+                    Directory.Delete(engine.Settings.CacheDirectory, true);
                 }
                 catch (Exception ex) { App.Log("Ошибка остановки seed engine: " + ex.Message); }
             }
@@ -363,7 +366,7 @@ namespace MilaTix
 
                     var nextPeerStatusLog = DateTime.UtcNow;
 
-                    while (!cancellationToken.IsCancellationRequested && !manager.Complete)
+                    while (!cancellationToken.IsCancellationRequested && !manager.Complete && manager.State != TorrentState.Error)
                     {
                         if (DateTime.UtcNow >= nextPeerStatusLog)
                         {
@@ -380,7 +383,7 @@ namespace MilaTix
                         
                         // Simple progress update without logging every chunk
                         onProgress?.Invoke("Идет скачивание недостающих файлов", percent, transfer);
-                        await Task.Delay(500, cancellationToken);
+                        await Task.Delay(500);
                     }
 
                     if (cancellationToken.IsCancellationRequested)
@@ -416,6 +419,7 @@ namespace MilaTix
                         }
                         engine.Dispose();
                     }
+                    try { Directory.Delete(ultraFastCacheDir, true); } catch { /* ignored */ }
                 }
             }
             catch (Exception ex)

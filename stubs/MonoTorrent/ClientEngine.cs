@@ -21,6 +21,8 @@ namespace MonoTorrent.Client
             PeerId = Encoding.ASCII.GetBytes("-MT0000-" + Random.Shared.NextInt64(100_000_000_000, 999_999_999_999));
         }
 
+        public EngineSettings Settings => _settings;
+
         internal byte[] PeerId { get; }
 
         public Task<TorrentManager> AddAsync(Torrent torrent, string saveDirectory, TorrentSettings settings)

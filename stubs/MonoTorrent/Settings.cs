@@ -1,17 +1,20 @@
 // Stand-in for MonoTorrent's settings builders. Every setting the launcher gives is accepted; only
-// ListenEndPoints and CreateContainingDirectory change what the stand-in does. DHT, local peer
-// discovery, port forwarding, caches, fast resume and rate or connection limits are left out.
+// ListenEndPoints and CreateContainingDirectory change what the stand-in does, and CacheDirectory
+// is kept for the caller. DHT, local peer discovery, port forwarding, caches, fast resume and rate
+// or connection limits are left out.
 using System.Net;
 
 namespace MonoTorrent.Client
 {
     public sealed class EngineSettings
     {
-        internal EngineSettings(Dictionary<string, IPEndPoint> listenEndPoints)
+        internal EngineSettings(string cacheDirectory, Dictionary<string, IPEndPoint> listenEndPoints)
         {
+            CacheDirectory = cacheDirectory;
             ListenEndPoints = listenEndPoints;
         }
 
+        public string CacheDirectory { get; }
         public IReadOnlyDictionary<string, IPEndPoint> ListenEndPoints { get; }
     }
 
@@ -30,7 +33,7 @@ namespace MonoTorrent.Client
         public bool AllowLocalPeerDiscovery { get; set; }
         public bool AllowPortForwarding { get; set; }
 
-        public EngineSettings ToSettings() => new(new Dictionary<string, IPEndPoint>(ListenEndPoints));
+        public EngineSettings ToSettings() => new(CacheDirectory, new Dictionary<string, IPEndPoint>(ListenEndPoints));
     }
 
     public sealed class TorrentSettings

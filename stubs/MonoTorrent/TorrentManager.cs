@@ -1,6 +1,7 @@
 // Stand-in for MonoTorrent's TorrentManager: checks the files on disk against the piece hashes,
 // serves verified pieces to connected peers and, while incomplete, connects to the peers it is
-// given and downloads the missing pieces. Leaves out trackers (a tracker is only recorded),
+// given and downloads the missing pieces; a piece that cannot be written puts it in the error state
+// and stops it. Leaves out trackers (a tracker is only recorded),
 // peer exchange, DHT, choking algorithms, endgame mode and rate limits.
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -21,6 +22,7 @@ namespace MonoTorrent.Client
         private readonly List<PeerConnection> _connections = new();
         private CancellationTokenSource? _runCts;
         private bool _hashChecked;
+        private bool _failed;
 
         internal TorrentManager(ClientEngine engine, Torrent torrent, string savePath)
         {
@@ -58,6 +60,17 @@ namespace MonoTorrent.Client
             {
                 lock (_lock)
                     return _verified.All(piece => piece);
+            }
+        }
+
+        public TorrentState State
+        {
+            get
+            {
+                lock (_lock)
+                    return _failed ? TorrentState.Error
+                        : _runCts == null ? TorrentState.Stopped
+                        : _verified.All(piece => piece) ? TorrentState.Seeding : TorrentState.Downloading;
             }
         }
 
@@ -266,8 +279,18 @@ namespace MonoTorrent.Client
         internal bool CompletePiece(int index, byte[] data)
         {
             var passed = SHA1.HashData(data).AsSpan().SequenceEqual(Torrent.PieceHashes[index]);
-            if (passed)
-                WriteRange((long)index * Torrent.PieceLength, data);
+            try
+            {
+                if (passed)
+                    WriteRange((long)index * Torrent.PieceLength, data);
+            }
+            catch
+            {
+                lock (_lock)
+                    _failed = true;
+                _ = StopAsync();
+                throw;
+            }
             PeerConnection[] connections;
             lock (_lock)
             {
@@ -347,6 +370,14 @@ namespace MonoTorrent.Client
 
         private string FilePath(TorrentFile file) =>
             Path.Combine(SavePath, file.Path.Replace('/', Path.DirectorySeparatorChar));
+    }
+
+    public enum TorrentState
+    {
+        Stopped,
+        Downloading,
+        Seeding,
+        Error
     }
 
     public sealed class PeerStatistics
