@@ -218,7 +218,7 @@ public partial class MainWindow : Window
         _connectInProgress = true;
         try
         {
-            _connectBackgroundVideoPath ??= ExtractEmbeddedAudio("DalveZo.Launcher.Connect.mp4", "connect.mp4");
+            _connectBackgroundVideoPath ??= ExtractEmbeddedMedia("DalveZo.Launcher.Connect.mp4", "connect.mp4");
             ConnectBackgroundVideo.Source = new Uri(_connectBackgroundVideoPath, UriKind.Absolute);
             ConnectBackgroundVideo.Visibility = Visibility.Visible;
             ConnectBackgroundVideo.Play();

@@ -91,7 +91,7 @@ namespace MilaTix
             }));
         }
 
-        private async void UpdateSteamIdAndAdminModeAsync(string newNick)
+        private async void UpdateNicknameAndSteamIdAsync(string newNick)
         {
             string currentSteamId = await Data.SteamAdminAuth.RefreshSteamIdAsync();
 

@@ -456,7 +456,7 @@ namespace MilaTix
             }
             // The video is extracted only on the first enable. The path is then reused for every
             // later switch.
-            _adminBackgroundVideoPath ??= ExtractEmbeddedAudio(
+            _adminBackgroundVideoPath ??= ExtractEmbeddedMedia(
                     "DalveZo.Launcher.AdminStatus.mp4",
                     "admin-status.mp4");
 
@@ -612,7 +612,7 @@ namespace MilaTix
                 return;
             }
 
-            _serversBackgroundVideoPath ??= ExtractEmbeddedAudio(
+            _serversBackgroundVideoPath ??= ExtractEmbeddedMedia(
                     "DalveZo.Launcher.ServersOpen.mp4",
                     "servers-open.mp4");
 
@@ -639,7 +639,7 @@ namespace MilaTix
         public void SetUserData(string nickname, string token)
         {
             UserSession.Token = token;
-            UpdateSteamIdAndAdminModeAsync(nickname);
+            UpdateNicknameAndSteamIdAsync(nickname);
         }
 
         private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
@@ -863,7 +863,7 @@ namespace MilaTix
         /// Writes a media resource embedded in the launcher to the temp folder, where MediaPlayer
         /// and MediaElement can open it by path.
         /// </summary>
-        private static string ExtractEmbeddedAudio(string resourceName, string fileName)
+        private static string ExtractEmbeddedMedia(string resourceName, string fileName)
         {
             using var resource = typeof(MainWindow).Assembly.GetManifestResourceStream(resourceName)
                                  ?? throw new System.IO.FileNotFoundException("Ресурс лаунчера не найден.", resourceName);
@@ -889,7 +889,7 @@ namespace MilaTix
         {
             try
             {
-                soundPath ??= ExtractEmbeddedAudio(resourceName, fileName);
+                soundPath ??= ExtractEmbeddedMedia(resourceName, fileName);
                 _audioPlayer.Open(new Uri(soundPath, UriKind.Absolute));
                 _audioPlayer.Play();
             }

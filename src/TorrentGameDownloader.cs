@@ -95,17 +95,17 @@ namespace MilaTix
                     await File.WriteAllBytesAsync(tempTorrentPath, bytes, cancellationToken);
                 }
 
-                string ultraFastCacheDir = Path.Combine(Path.GetTempPath(), "dalvezo_seed_cache", Guid.NewGuid().ToString("N"));
-                Directory.CreateDirectory(ultraFastCacheDir);
+                string cacheDirectory = Path.Combine(Path.GetTempPath(), "dalvezo_seed_cache", Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(cacheDirectory);
 
                 int listenPort = GetAvailablePort(PreferredPeerPort);
                 int dhtPort = listenPort + 1;
 
-                App.Log($"[SEED] Инициализация engine. CacheDir={ultraFastCacheDir}, ListenPort={listenPort}, DhtPort={dhtPort}");
+                App.Log($"[SEED] Инициализация engine. CacheDir={cacheDirectory}, ListenPort={listenPort}, DhtPort={dhtPort}");
 
                 var engineSettings = new EngineSettingsBuilder
                 {
-                    CacheDirectory = ultraFastCacheDir,
+                    CacheDirectory = cacheDirectory,
                     ListenEndPoints = new Dictionary<string, System.Net.IPEndPoint>
                     {
                         { "ipv4", new System.Net.IPEndPoint(System.Net.IPAddress.Any, listenPort) }
@@ -265,20 +265,20 @@ namespace MilaTix
                 }
                 App.Log($"[DL] Торрент сохранён в: {tempTorrentPath}");
 
-                // Create ULTRA-FAST isolated cache directory
-                string ultraFastCacheDir = Path.Combine(Path.GetTempPath(), "dalvezo_torrent_cache", Guid.NewGuid().ToString("N"));
-                Directory.CreateDirectory(ultraFastCacheDir);
+                // Create an isolated cache directory
+                string cacheDirectory = Path.Combine(Path.GetTempPath(), "dalvezo_torrent_cache", Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(cacheDirectory);
                 
                 // Select unique ports
                 int listenPort = GetAvailablePort(PreferredPeerPort);
                 int dhtPort = listenPort + 1;
                 
-                App.Log($"[DL] Инициализация engine. GameFolder={gameFolder}, CacheDir={ultraFastCacheDir}, ListenPort={listenPort}, DhtPort={dhtPort}");
+                App.Log($"[DL] Инициализация engine. GameFolder={gameFolder}, CacheDir={cacheDirectory}, ListenPort={listenPort}, DhtPort={dhtPort}");
 
-                // ULTRA-FAST engine configuration
+                // Engine configuration
                 var engineSettings = new EngineSettingsBuilder
                 {
-                    CacheDirectory = ultraFastCacheDir,
+                    CacheDirectory = cacheDirectory,
                     ListenEndPoints = new Dictionary<string, System.Net.IPEndPoint>
                     {
                         { "ipv4", new System.Net.IPEndPoint(System.Net.IPAddress.Any, listenPort) }
@@ -419,7 +419,7 @@ namespace MilaTix
                         }
                         engine.Dispose();
                     }
-                    try { Directory.Delete(ultraFastCacheDir, true); } catch { /* ignored */ }
+                    try { Directory.Delete(cacheDirectory, true); } catch { /* ignored */ }
                 }
             }
             catch (Exception ex)
