@@ -1,23 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
-using System.Windows.Interop;
-using System.Windows.Media.Animation;
-using Hardcodet.Wpf.TaskbarNotification;
-using MessageBox = System.Windows.MessageBox;
 using System.IO;
 using System.Net.Http;
 using System.Windows;
-using System.Text.Json;
-using System.Windows.Controls;
 using WpfApplication = System.Windows.Application;
-using WpfButton = System.Windows.Controls.Button;
 using WpfColorConverter = System.Windows.Media.ColorConverter;
-using WpfBrushes = System.Windows.Media.Brushes;
-using WpfMessageBoxButton = System.Windows.MessageBoxButton;
-using WpfMessageBoxImage = System.Windows.MessageBoxImage;
-using WpfMessageBoxOptions = System.Windows.MessageBoxOptions;
-using WpfOpenFileDialog = Microsoft.Win32.OpenFileDialog;
 
 namespace MilaTix
 {
