@@ -1,6 +1,5 @@
 using MonoTorrent;
 using MonoTorrent.Client;
-using Microsoft.Win32;
 namespace MilaTix
 {
     /// <summary>
@@ -124,7 +123,7 @@ namespace MilaTix
                 try
                 {
                     engine = new ClientEngine(engineSettings);
-                    App.Log($"[SEED] ClientEngine инициализирован успешно");
+                    App.Log("[SEED] ClientEngine инициализирован успешно");
                 }
                 catch (Exception engEx)
                 {
@@ -299,7 +298,7 @@ namespace MilaTix
                 try
                 {
                     engine = new ClientEngine(engineSettings);
-                    App.Log($"[DL] ClientEngine инициализирован успешно");
+                    App.Log("[DL] ClientEngine инициализирован успешно");
                 }
                 catch (Exception engEx)
                 {
@@ -341,15 +340,15 @@ namespace MilaTix
                     };
 
                     await manager.TrackerManager.AddTrackerAsync(new Uri(VdsHttpTrackerUrl));
-                    App.Log($"[DL] Добавлен HTTP tracker VDS.");
+                    App.Log("[DL] Добавлен HTTP tracker VDS.");
 
-                    App.Log($"[DL] TorrentManager добавлен. Запуск загрузки...");
+                    App.Log("[DL] TorrentManager добавлен. Запуск загрузки...");
                     
-                    App.Log($"[DL] Начата проверка локальных файлов по хешам.");
+                    App.Log("[DL] Начата проверка локальных файлов по хешам.");
                     await manager.HashCheckAsync(false);
                     if (cancellationToken.IsCancellationRequested)
                     {
-                        App.Log($"[DL] Проверка файлов отменена пользователем.");
+                        App.Log("[DL] Проверка файлов отменена пользователем.");
                         return false;
                     }
 
@@ -360,9 +359,9 @@ namespace MilaTix
                     var peersAdded = await manager.AddPeerAsync(new PeerInfo(new Uri($"ipv4://{VdsPeerAddress}:{PreferredPeerPort}")));
                     App.Log($"[DL] Резервный peer VDS поставлен в очередь={peersAdded}: {VdsPeerAddress}:{PreferredPeerPort}");
 
-                    App.Log($"[DL] Принудительный announce к tracker...");
+                    App.Log("[DL] Принудительный announce к tracker...");
                     await manager.TrackerManager.AnnounceAsync(cancellationToken);
-                    App.Log($"[DL] Tracker announce отправлен.");
+                    App.Log("[DL] Tracker announce отправлен.");
 
                     var nextPeerStatusLog = DateTime.UtcNow;
 
@@ -388,18 +387,18 @@ namespace MilaTix
 
                     if (cancellationToken.IsCancellationRequested)
                     {
-                        App.Log($"[DL] Загрузка отменена.");
+                        App.Log("[DL] Загрузка отменена.");
                         await manager.StopAsync();
                         return false;
                     }
 
                     if (!manager.Complete)
                     {
-                        App.Log($"[DL] Torrent manager не завершил загрузку успешно.");
+                        App.Log("[DL] Torrent manager не завершил загрузку успешно.");
                         return false;
                     }
 
-                    App.Log($"[DL] Загрузка завершена 100%");
+                    App.Log("[DL] Загрузка завершена 100%");
                     onProgress?.Invoke("Загрузка файлов завершена", 100, "Не закрывайте лаунчер, осталось совсем чуть-чуть. Ожидайте...");
 
                     await manager.StopAsync();
@@ -435,7 +434,7 @@ namespace MilaTix
                     if (!string.IsNullOrEmpty(tempTorrentPath) && File.Exists(tempTorrentPath))
                     {
                         File.Delete(tempTorrentPath);
-                        App.Log($"[DL] Временный торрент файл удалён");
+                        App.Log("[DL] Временный торрент файл удалён");
                     }
                 }
                 catch { /* ignored */ }

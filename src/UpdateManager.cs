@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using Microsoft.Win32;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
