@@ -70,7 +70,7 @@ namespace MonoTorrent.Client
                 lock (_lock)
                     return _failed ? TorrentState.Error
                         : _runCts == null ? TorrentState.Stopped
-                        : _verified.All(piece => piece) ? TorrentState.Seeding : TorrentState.Downloading;
+                        : Complete ? TorrentState.Seeding : TorrentState.Downloading;
             }
         }
 
