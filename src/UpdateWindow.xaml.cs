@@ -41,18 +41,17 @@ namespace MilaTix
             try
             {
                 IsUpdated = await DownloadAndApplyUpdateAsync();
-                if (!IsUpdated)
-                {
-                    StatusText.Text = "Ошибка обновления";
-                    UpdateButton.IsEnabled = true;
-                    UpdateButton.Content = "ОБНОВИТЬ";
-                }
             }
             catch (Exception ex)
             {
                 _timer?.Stop();
                 MessageBox.Show("Ошибка обновления: " + ex.Message, "Ошибка",
                     MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+
+            // A failed or refused update leaves the button ready for another try.
+            if (!IsUpdated)
+            {
                 StatusText.Text = "Ошибка обновления";
                 UpdateButton.IsEnabled = true;
                 UpdateButton.Content = "ОБНОВИТЬ";
